@@ -139,7 +139,7 @@ namespace EpsonPvcPrinter
                 // DRAGON or 4R. The default mode "DUAL" therefore composes a tray.
                 bool isTrayMode = (source != null && source.Contains("TRAY")) || (mode.Contains("DUAL") || mode.Contains("SLOT") || mode.Contains("TRAY")) && !mode.Contains("A4") && !mode.Contains("SHEET") && !mode.Contains("DRAGON") && !mode.Contains("4R");
 
-                if (isTrayMode)
+                if (isTrayMode && (File.Exists(slot1Path) || File.Exists(slot2Path) || File.Exists(directImagePath)))
                 {
                     if (!string.IsNullOrWhiteSpace(directImagePath) && File.Exists(directImagePath))
                     {
