@@ -111,9 +111,10 @@ namespace EpsonPvcPrinter.Tests
             var json = Json(r.Out);
             Assert.Equal(true, json["Success"]);
             Assert.Equal("EPSON L8050 Series", json["Printer"]);
-            Assert.Equal(new object[] { 4, 261 }, ((ArrayList)json["AvailableSources"]).Cast<Dictionary<string, object>>().Select(s => s["Id"]).ToArray());
-            Assert.Equal(new object[] { 9 }, ((ArrayList)json["AvailablePageSizes"]).Cast<Dictionary<string, object>>().Select(s => s["Id"]).ToArray());
-            Assert.Equal(new object[] { 451, 452 }, ((ArrayList)json["AvailableMediaTypes"]).Cast<Dictionary<string, object>>().Select(s => s["Id"]).ToArray());
+            object[] Ids(string key) => ((ArrayList)json[key]).Cast<Dictionary<string, object>>().Select(s => s["Id"]).ToArray();
+            Assert.Equal(new object[] { 4, 261 }, Ids("AvailableSources"));
+            Assert.Equal(new object[] { 9 }, Ids("AvailablePageSizes"));
+            Assert.Equal(new object[] { 451, 452 }, Ids("AvailableMediaTypes"));
         }
 
         [Fact]
