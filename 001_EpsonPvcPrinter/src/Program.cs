@@ -515,8 +515,9 @@ namespace EpsonPvcPrinter
                 ticket = OfficialDevMode.GetL8050PvcPrintTicket(copies, borderless, (msg) => Log(msg));
             }
 
-            // Configure PrintTicket properties directly
-            ticket.CopyCount = copies;
+            // Configure PrintTicket properties directly. The document below holds one page per
+            // copy, so the job itself prints once.
+            ticket.CopyCount = 1;
             ticket.PageOrientation = System.Printing.PageOrientation.Portrait;
             ticket.PhotoPrintingIntent = System.Printing.PhotoPrintingIntent.PhotoBest;
             ticket.OutputColor = System.Printing.OutputColor.Color;
@@ -721,7 +722,8 @@ namespace EpsonPvcPrinter
                 ticket = winQueue.UserPrintTicket ?? winQueue.DefaultPrintTicket ?? new System.Printing.PrintTicket();
             }
 
-            ticket.CopyCount = copies;
+            // The document below holds one page per copy, so the job itself prints once.
+            ticket.CopyCount = 1;
             ticket.PageOrientation = System.Printing.PageOrientation.Portrait;
             ticket.PhotoPrintingIntent = System.Printing.PhotoPrintingIntent.PhotoBest;
             // Unlike the tray path, this assignment is not wrapped in try/catch, so a failure here
