@@ -410,10 +410,10 @@ namespace EpsonPvcPrinter
                     if (connectCode == 0)
                     {
                         Log($"[PICCLR] Setting Source = 4 (Disc/ID Card Tray)...");
-                        pic.SetSourceId(4);
+                        pic.SetSourceId(SOURCE_DISC_TRAY);
                         Log($"[PICCLR] Setting PageID = 9 (ID Card Tray Carrier)...");
-                        pic.SetPageId(9);
-                        int mType = borderless ? 452 : 451;
+                        pic.SetPageId(PAGEID_A4_TRAY);
+                        int mType = borderless ? MEDIATYPE_PLASTIC_IDCARD_BORDERLESS : MEDIATYPE_PLASTIC_IDCARD_BORDER;
                         Log($"[PICCLR] Setting MediaID = {mType} ({(borderless ? "PVC ID Card Borderless Full Carrier" : "PVC ID Card with Borders")})...");
                         pic.SetMediaId(mType);
                         Log($"[PICCLR] Setting Margins = 0 (Zero-margin: Python canvas already handles safe inset)...");
@@ -548,7 +548,7 @@ namespace EpsonPvcPrinter
             double synchronizationScale = 360.0 / dpiScale720; // 0.5
             double outerWpfWidth = outerPxWidth * synchronizationScale; // 2976.0
             double outerWpfHeight = outerPxHeight * synchronizationScale; // 4209.0
-            double trayCanvasWpf = 4248.0 * synchronizationScale; // 2124.0
+            double trayCanvasWpf = TRAY_CANVAS_WIDTH * synchronizationScale; // 2124.0
 
             Log($"[XPS_PRINT] EPPlus Pipeline: outerCanvas={outerWpfWidth}x{outerWpfHeight} (360dpi), trayCanvas={trayCanvasWpf}x{trayCanvasWpf} (360dpi)");
 
@@ -649,17 +649,15 @@ namespace EpsonPvcPrinter
                     if (ConnectPicClrToPrinter(pic, printerName) == 0)
                     {
                         Log($"[PICCLR] Auto-Selecting Source = 261 (Rear Paper Feeder)...");
-                        pic.SetSourceId(261); // RearPFTray=261 / DiskTray=4
+                        pic.SetSourceId(SOURCE_REAR_FEEDER);
 
-                        // 12 and 9 are the PicClr page IDs declared above as PAGEID_4X6 and
-                        // PAGEID_A4.
-                        int sheetPageId = is4R ? 12 : 9;
+                        int sheetPageId = is4R ? PAGEID_4X6 : PAGEID_A4;
                         Log($"[PICCLR] Auto-Selecting PageId = {sheetPageId} ({(is4R ? "4x6 in / 10x15 cm" : "A4 210 x 297 mm")})...");
                         pic.SetPageId(sheetPageId);
 
                         // "PREMIUM" is checked before "PLAIN", and any other value selects glossy
-                        // photo (396). A media string containing both words gets 325.
-                        int mType = media.Contains("PREMIUM") ? 325 : (media.Contains("PLAIN") ? 1 : 396);
+                        // photo. A media string containing both words gets premium glossy.
+                        int mType = media.Contains("PREMIUM") ? MEDIA_PREMIUM_GLOSSY : (media.Contains("PLAIN") ? MEDIA_PLAIN_PAPER : MEDIA_GLOSSY_PHOTO);
                         Log($"[PICCLR] Auto-Selecting MediaId = {mType} ({pic.GetMediaName(mType)})...");
                         pic.SetMediaId(mType);
 
@@ -837,9 +835,9 @@ namespace EpsonPvcPrinter
                     // The capability report always uses the tray source, page and borderless PVC
                     // media. The page sizes and media listed below are the ones valid under that
                     // selection.
-                    pic.SetSourceId(4);
-                    pic.SetPageId(9);
-                    pic.SetMediaId(452);
+                    pic.SetSourceId(SOURCE_DISC_TRAY);
+                    pic.SetPageId(PAGEID_A4_TRAY);
+                    pic.SetMediaId(MEDIATYPE_PLASTIC_IDCARD_BORDERLESS);
                     pic.SetMargins(1);
                     pic.SetToDriver();
 
