@@ -52,7 +52,7 @@ namespace EpsonPvcPrinter
         [STAThread]
         static int Main(string[] args)
         {
-            // Bootstrap persistent diagnostics debug log file in %LocalAppData%\Cverobyte Technology\PVC Cropper Studio\pvc_printer_diagnostics.log
+            // Bootstrap persistent diagnostics debug log file in %LocalAppData%\Callerix Technology\PVC Cropper Studio\pvc_printer_diagnostics.log
             try
             {
                 // Any failure creating this folder sends the log to the temp folder instead.
