@@ -43,7 +43,7 @@ namespace EpsonPvcPrinter
         private const int MEDIATYPE_PLASTIC_IDCARD_BORDER = 451;
 
         // Diagnostics log buffer
-        private static readonly System.Text.StringBuilder LogBuffer = new System.Text.StringBuilder();
+        private static readonly StringBuilder LogBuffer = new StringBuilder();
         private static string LogFilePath = "";
 
         // ==========================================
@@ -105,7 +105,7 @@ namespace EpsonPvcPrinter
                 bool doPrint = args.Contains("--print");
                 // Either --fit or --fit-mode wins over the --bleed flag. Every other case resolves
                 // to PERFECT.
-                string fitMode = (GetArgValue(args, "--fit") ?? GetArgValue(args, "--fit-mode") ?? (args.Contains("--bleed") ? "BLEED" : (args.Contains("--no-bleed") ? "PERFECT" : "PERFECT"))).ToUpperInvariant();
+                string fitMode = (GetArgValue(args, "--fit") ?? GetArgValue(args, "--fit-mode") ?? (args.Contains("--bleed") ? "BLEED" : "PERFECT")).ToUpperInvariant();
                 // Borderless is on only for a BLEED or BORDERLESS fit, and --no-bleed turns it off
                 // even then.
                 bool addBleed = (fitMode == "BLEED" || fitMode == "BORDERLESS") && !args.Contains("--no-bleed");
@@ -462,7 +462,7 @@ namespace EpsonPvcPrinter
             if (devModeBuf == null || devModeBuf.Length < 8192)
             {
                 Log($"[DEVMODE] Loading official calibrated Epson L8050 Dual PVC Card Tray DevMode...");
-                devModeBuf = OfficialDevMode.GetL8050PvcDevMode(borderless, (msg) => Log(msg));
+                devModeBuf = OfficialDevMode.GetL8050PvcDevMode(borderless, Log);
             }
 
             // Convert official DevMode to WPF PrintTicket
@@ -481,7 +481,7 @@ namespace EpsonPvcPrinter
                         if (ticket != null)
                         {
                             using (var xmlStream = ticket.GetXmlStream())
-                            using (var reader = new System.IO.StreamReader(xmlStream, System.Text.Encoding.UTF8))
+                            using (var reader = new StreamReader(xmlStream, Encoding.UTF8))
                             {
                                 string xmlResult = reader.ReadToEnd();
                                 string targetPwg = borderless ? "PVCIDCardBorderless" : "PVCIDCard";
@@ -512,7 +512,7 @@ namespace EpsonPvcPrinter
             if (!isVerifiedCalibrated || ticket == null)
             {
                 Log($"[XPS_PRINT] Activating 100% ISOLATED Calibrated Official Epson L8050 PVC ID Card PrintTicket XML stream injection...");
-                ticket = OfficialDevMode.GetL8050PvcPrintTicket(copies, borderless, (msg) => Log(msg));
+                ticket = OfficialDevMode.GetL8050PvcPrintTicket(copies, borderless, Log);
             }
 
             // Configure PrintTicket properties directly. The document below holds one page per
@@ -544,8 +544,7 @@ namespace EpsonPvcPrinter
             double outerPxHeight = 8418.0;
 
             // Synchronize the 720 DPI sizes with our 360 dpi footprint
-            double dpiScale720 = DPI; // 720
-            double synchronizationScale = 360.0 / dpiScale720; // 0.5
+            double synchronizationScale = 360.0 / DPI; // 0.5
             double outerWpfWidth = outerPxWidth * synchronizationScale; // 2976.0
             double outerWpfHeight = outerPxHeight * synchronizationScale; // 4209.0
             double trayCanvasWpf = TRAY_CANVAS_WIDTH * synchronizationScale; // 2124.0
@@ -553,8 +552,8 @@ namespace EpsonPvcPrinter
             Log($"[XPS_PRINT] EPPlus Pipeline: outerCanvas={outerWpfWidth}x{outerWpfHeight} (360dpi), trayCanvas={trayCanvasWpf}x{trayCanvasWpf} (360dpi)");
 
             // FixedPage size in WPF Units (96 DIU = 1 inch)
-            double fixedPageW = outerPxWidth * (96.0 / dpiScale720);  // 793.6
-            double fixedPageH = outerPxHeight * (96.0 / dpiScale720); // 1122.4
+            double fixedPageW = outerPxWidth * (96.0 / DPI);  // 793.6
+            double fixedPageH = outerPxHeight * (96.0 / DPI); // 1122.4
             Log($"[XPS_PRINT] Viewbox/FixedPage: {fixedPageW:F1} x {fixedPageH:F1} WPF units (A4)");
 
             System.Windows.Documents.FixedDocument doc = new System.Windows.Documents.FixedDocument();
@@ -741,13 +740,13 @@ namespace EpsonPvcPrinter
             // 4 in x 96 = 384 and 6 in x 96 = 576 DIU. 210 mm / 25.4 x 96 = 793.7 and 297 mm /
             // 25.4 x 96 = 1122.5 DIU.
             double fixedPageW = is4R ? 384.0 : 793.7007874015749; // 4 inches / 210 mm in WPF units
-            double fixedPageH = is4R ? 576.0000000000001 : 1122.5196850393702; // 6 inches / 297 mm in WPF units
+            double fixedPageH = is4R ? 576.0 : 1122.5196850393702; // 6 inches / 297 mm in WPF units
             double imgW = fixedPageW;
             // The image is sized to the full page width with its aspect ratio kept. Too tall an
             // image is clipped to the page height, and Stretch.Uniform then shrinks it inside that
             // box. Example: a 2000 x 4000 bitmap on A4 would need 1587.4 DIU, so it gets 1122.5
             // DIU and renders narrower than the page.
-            double imgH = imgW * ((double)bitmap.Height / (double)bitmap.Width);
+            double imgH = imgW * ((double)bitmap.Height / bitmap.Width);
             if (imgH > fixedPageH)
             {
                 imgH = fixedPageH;
@@ -796,7 +795,7 @@ namespace EpsonPvcPrinter
         private static System.Windows.Media.Imaging.BitmapSource ConvertToBitmapSource(Bitmap bitmap)
         {
             // Convert a System.Drawing.Bitmap to a frozen WPF BitmapImage via PNG
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+            using (MemoryStream ms = new MemoryStream())
             {
                 bitmap.Save(ms, ImageFormat.Png);
                 ms.Position = 0;
@@ -910,7 +909,7 @@ namespace EpsonPvcPrinter
                 {
                     // In SLOT2_ONLY mode, a lone slot-1 image is placed in the right slot. A real
                     // slot-2 path always takes precedence.
-                    string effectiveSlot2Path = (hasSlot2) ? slot2Path : (mode == "SLOT2_ONLY" && hasSlot1) ? slot1Path : null;
+                    string effectiveSlot2Path = hasSlot2 ? slot2Path : (mode == "SLOT2_ONLY" && hasSlot1) ? slot1Path : null;
                     if (!string.IsNullOrWhiteSpace(effectiveSlot2Path) && File.Exists(effectiveSlot2Path))
                     {
                         double x2 = SLOT2_CENTER_X_PX + dxPx2;
@@ -957,13 +956,11 @@ namespace EpsonPvcPrinter
                     double destW = rotated.Width * ratio * clampedScale;
                     double destH = rotated.Height * ratio * clampedScale;
 
-                    // Center the card on the slot center (shifts already applied in pixel space)
-                    double adjCenterX = centerX;
-                    double adjCenterY = centerY;
+                    // Center the card on the slot center (shifts already applied in pixel space).
                     // The card is centred on the slot centre, so scaling above 100 % spreads
                     // equally in every direction.
-                    double destX = adjCenterX - (destW / 2.0);
-                    double destY = adjCenterY - (destH / 2.0);
+                    double destX = centerX - (destW / 2.0);
+                    double destY = centerY - (destH / 2.0);
 
                     RectangleF destRect = new RectangleF((float)destX, (float)destY, (float)destW, (float)destH);
                     g.DrawImage(rotated, destRect);
