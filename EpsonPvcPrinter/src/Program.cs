@@ -393,18 +393,18 @@ namespace EpsonPvcPrinter
 
             byte[] devModeBuf = null;
             System.Printing.PrintQueue winQueue = GetPrintQueueSafe(printerName);
-            string driverName = winQueue.FullName;
+            string queueName = winQueue.FullName;
             string actualDriverModel = "";
             try { actualDriverModel = winQueue.QueueDriver?.Name ?? ""; } catch { }
-            Log($"[XPS_PRINT] Bound to target queue: '{driverName}' (Driver: '{actualDriverModel}')");
+            Log($"[XPS_PRINT] Bound to target queue: '{queueName}' (Driver: '{actualDriverModel}')");
 
             // Attempt to get pure, high-precision native DevMode from official Epson PicClr SDK
             try
             {
                 using (PicClr pic = new PicClr())
                 {
-                    Log($"[PICCLR] Connecting to driver '{driverName}' (Driver: '{actualDriverModel}')...");
-                    int connectCode = ConnectPicClrToPrinter(pic, driverName, actualDriverModel);
+                    Log($"[PICCLR] Connecting to driver '{queueName}' (Driver: '{actualDriverModel}')...");
+                    int connectCode = ConnectPicClrToPrinter(pic, queueName, actualDriverModel);
                     Log($"[PICCLR] ConnectPicClrToPrinter result code: {connectCode}");
 
                     if (connectCode == 0)
@@ -474,8 +474,8 @@ namespace EpsonPvcPrinter
             {
                 if (devModeBuf != null && devModeBuf.Length > 0)
                 {
-                    Log($"[XPS_PRINT] Converting official Epson DevMode ({devModeBuf.Length} bytes) to PrintTicket for '{driverName}'...");
-                    using (var converter = new System.Printing.Interop.PrintTicketConverter(driverName, winQueue.ClientPrintSchemaVersion))
+                    Log($"[XPS_PRINT] Converting official Epson DevMode ({devModeBuf.Length} bytes) to PrintTicket for '{queueName}'...");
+                    using (var converter = new System.Printing.Interop.PrintTicketConverter(queueName, winQueue.ClientPrintSchemaVersion))
                     {
                         ticket = converter.ConvertDevModeToPrintTicket(devModeBuf);
                         if (ticket != null)
@@ -484,18 +484,18 @@ namespace EpsonPvcPrinter
                             using (var reader = new StreamReader(xmlStream, Encoding.UTF8))
                             {
                                 string xmlResult = reader.ReadToEnd();
-                                string targetPwg = borderless ? "PVCIDCardBorderless" : "PVCIDCard";
+                                string mediaOption = borderless ? "PVCIDCardBorderless" : "PVCIDCard";
                                 // The converted ticket is kept only if its XML names the expected
                                 // PVC media and a "Manual" bin. Any other ticket is discarded in
                                 // favour of the one built by OfficialDevMode.
-                                if (xmlResult.Contains(targetPwg) && xmlResult.Contains("Manual"))
+                                if (xmlResult.Contains(mediaOption) && xmlResult.Contains("Manual"))
                                 {
                                     isVerifiedCalibrated = true;
-                                    Log($"[XPS_PRINT] Verified: Driver produced isolated {targetPwg} + Tray PrintTicket schema.");
+                                    Log($"[XPS_PRINT] Verified: Driver produced isolated {mediaOption} + Tray PrintTicket schema.");
                                 }
                                 else
                                 {
-                                    Log($"[XPS_PRINT] Converted ticket missing '{targetPwg}' or 'Manual' bin. Will use pre-calibrated isolated ticket.");
+                                    Log($"[XPS_PRINT] Converted ticket missing '{mediaOption}' or 'Manual' bin. Will use pre-calibrated isolated ticket.");
                                 }
                             }
                         }
@@ -980,21 +980,21 @@ namespace EpsonPvcPrinter
             List<object> printers = new List<object>();
             string defaultName = GetDefaultPrinterName();
 
-            foreach (string pkInstalledName in PrinterSettings.InstalledPrinters)
+            foreach (string installedName in PrinterSettings.InstalledPrinters)
             {
-                bool isDefault = pkInstalledName == defaultName;
-                bool isEpson = pkInstalledName.IndexOf("epson", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool isDefault = installedName == defaultName;
+                bool isEpson = installedName.IndexOf("epson", StringComparison.OrdinalIgnoreCase) >= 0;
                 // "l805" also matches every "L8050" name, so this flag marks any name containing
                 // either model as tray-capable.
-                bool isL8050 = pkInstalledName.IndexOf("l8050", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                               pkInstalledName.IndexOf("l805", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool isCardTrayCompatible = installedName.IndexOf("l8050", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                            installedName.IndexOf("l805", StringComparison.OrdinalIgnoreCase) >= 0;
 
                 printers.Add(new
                 {
-                    Name = pkInstalledName,
+                    Name = installedName,
                     IsDefault = isDefault,
                     IsEpson = isEpson,
-                    IsCardTrayCompatible = isL8050
+                    IsCardTrayCompatible = isCardTrayCompatible
                 });
             }
 
