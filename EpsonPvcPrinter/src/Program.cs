@@ -123,7 +123,7 @@ namespace EpsonPvcPrinter
                 double s2ShiftX = double.TryParse(GetArgValue(args, "--slot2-shift-x"), out double s2x) ? s2x : shiftX;
                 double s2ShiftY = double.TryParse(GetArgValue(args, "--slot2-shift-y"), out double s2y) ? s2y : shiftY;
                 double s2Scale = double.TryParse(GetArgValue(args, "--slot2-scale"), out double s2s) ? Clamp(s2s, 70.0, 130.0) : scale;
-                string source = GetArgValue(args, "--feed") ?? GetArgValue(args, "--source");
+                string source = (GetArgValue(args, "--feed") ?? GetArgValue(args, "--source"))?.ToUpperInvariant();
                 string media = (GetArgValue(args, "--media") ?? "GLOSSY").ToUpperInvariant();
                 string quality = (GetArgValue(args, "--quality") ?? "HIGH").ToUpperInvariant();
                 bool enableLut = !args.Contains("--no-lut");

@@ -204,6 +204,9 @@ namespace EpsonPvcPrinter.Tests
             // In a tray mode the image stands for a pre-rendered tray, reported at 720 DPI.
             json = Json(Run("--test-render", "--image", back).Out);
             Assert.Equal(new object[] { 100, 60, 720 }, new[] { json["Width"], json["Height"], json["DPI"] });
+            // A tray feed source wins over a sheet mode, in any letter case.
+            json = Json(Run("--test-render", "--image", back, "--mode", "A4_SHEET", "--feed", "tray").Out);
+            Assert.Equal(720, json["DPI"]);
         }
 
         [Fact]
