@@ -35,7 +35,7 @@ class TestPicClr {
                         // this driver's private settings.
                         using (System.Printing.Interop.PrintTicketConverter converter = new System.Printing.Interop.PrintTicketConverter(pq.FullName, pq.ClientPrintSchemaVersion)) {
                             System.Printing.PrintTicket pt = converter.ConvertDevModeToPrintTicket(devmode);
-                            using (System.IO.StreamReader reader = new System.IO.StreamReader(pt.GetXmlStream(), Encoding.UTF8)) {
+                            using (StreamReader reader = new StreamReader(pt.GetXmlStream(), Encoding.UTF8)) {
                                 string xml = reader.ReadToEnd();
                                 File.WriteAllText("../../scratch/picclr_451_ticket.xml", xml);
                                 Console.WriteLine("Ticket XML length: " + xml.Length);
